@@ -7,12 +7,9 @@ if (args.Length < 2)
 }
 
 using var session = await new PdfiumDocumentEngine().OpenAsync(args[0], args.ElementAtOrDefault(2));
-Console.WriteLine($"Opened {session.SourceFilePath}: {session.PageCount} pages, signed: {session.HasDigitalSignatures}");
-
 var page = await session.RenderPageAsync(1);
-Console.WriteLine($"Rendered page 1 at {page.Width} x {page.Height} pixels");
-
+Console.WriteLine($"{session.PageCount} pages, signed: {session.HasDigitalSignatures}; page 1 renders at {page.Width} x {page.Height} pixels");
 await session.RotatePagesAsync([1], 90);
 await session.SaveCopyAsync(args[1]);
-Console.WriteLine($"Rotated page 1 by 90 degrees and saved a copy to {args[1]}");
+Console.WriteLine($"Rotated page 1 by 90 degrees and saved the result to {args[1]}");
 return 0;
