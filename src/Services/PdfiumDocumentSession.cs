@@ -530,7 +530,8 @@ public sealed class PdfiumDocumentSession : IPdfDocumentSession
             var size = request.SuggestedFontSize ?? candidate.FontSize ?? bounds.Height;
             var lines = request.ReplacementText.Split('\n').ToList();
             // The widest line, and the lines one font size apart down to the last one's glyphs.
-            var (width, height) = (lines.Max(line => Measure(font, size, line).Width), (lines.Count - 1) * size + lines.Max(line => Measure(font, size, line).Height));
+            var boxes = lines.Select(line => Measure(font, size, line)).ToList();
+            var (width, height) = (boxes.Max(box => box.Width), (lines.Count - 1) * size + boxes.Max(box => box.Height));
             var overflow = width > bounds.Width + FitTolerance || height > bounds.Height + FitTolerance;
             if (overflow && request.OverflowStrategy == PdfTextOverflowStrategy.Cancel)
             {
