@@ -559,9 +559,6 @@ public sealed class PdfiumDocumentSession : IPdfDocumentSession
             }
 
             FPDFPageObj_GetFillColor(item.Handle, out var red, out var green, out var blue, out var alpha);
-            FPDFPage_RemoveObject(page, item.Handle);
-            FPDFPageObj_Destroy(item.Handle);
-
             FPDFFont_GetAscent(font, (float)size, out var ascent);
             for (var index = 0; index < lines.Count; index++)
             {
@@ -571,6 +568,9 @@ public sealed class PdfiumDocumentSession : IPdfDocumentSession
                 FPDFPage_InsertObject(page, line);
             }
 
+            // Only now, as the original font may live no longer than the original text.
+            FPDFPage_RemoveObject(page, item.Handle);
+            FPDFPageObj_Destroy(item.Handle);
             FPDFPage_GenerateContent(page);
             return new PdfTextReplacementResult(true, false, true, !useOriginal, fontName, overflow, $"Replaced the text in place in {fontName}{(overflow ? $", {request.OverflowStrategy}" : "")}.");
         }
