@@ -45,12 +45,12 @@ public static class PdfTextEditCandidateResolver
     private static double GetOverlapRatio(PdfRectangle left, PdfRectangle right)
     {
         var intersectionLeft = Math.Max(left.Left, right.Left);
-        var intersectionTop = Math.Max(left.Bottom, right.Bottom);
+        var intersectionBottom = Math.Max(left.Bottom, right.Bottom);
         var intersectionRight = Math.Min(left.Left + left.Width, right.Left + right.Width);
-        var intersectionBottom = Math.Min(left.Bottom + left.Height, right.Bottom + right.Height);
+        var intersectionTop = Math.Min(left.Bottom + left.Height, right.Bottom + right.Height);
 
         var intersectionWidth = Math.Max(0, intersectionRight - intersectionLeft);
-        var intersectionHeight = Math.Max(0, intersectionBottom - intersectionTop);
+        var intersectionHeight = Math.Max(0, intersectionTop - intersectionBottom);
         var intersectionArea = intersectionWidth * intersectionHeight;
         // The ratio is measured against the selection's area, floored at 1 so a zero-size
         // selection cannot divide by zero.
